@@ -1,0 +1,8 @@
+namespace Mods
+{
+    public interface IModEntry
+    {
+        void InitAsClient();
+        void InitAsServer();
+    }   
+}

@@ -1,0 +1,8 @@
+using Godot;
+
+namespace NodeProxies
+{
+    public class ProxyXBot : ProxyXBotBase
+    {
+    }
+}

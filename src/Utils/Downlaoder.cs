@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace Utils;
+
+public class Downlaoder(
+    TimeSpan timeout = default,
+    int bufferSize = 8192,
+    Dictionary<string, string>? headers = null
+)
+{
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    TimeSpan _timeout = timeout;
+
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    int _bufferSize = bufferSize;
+
+    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
+    Dictionary<string, string>? _headers = headers;
+
+    public Action<long, long>? onProgress;
+    Exception? exception = null;
+    int tasks = 0,
+        progressing = 0;
+
+    public long Total { get; private set; } = 0;
+    public long Downloaded { get; private set; } = 0;
+
+    public async Task Wait()
+    {
+        while (!(Total != 0 && Downloaded >= Total) || progressing != tasks)
+        {
+            if (exception != null)
+            {
+                throw exception;
+            }
+            await Task.Delay(10);
+        }
+    }
+
+    public async void DownloadToLocal(string address, string saveTo)
+    {
+        tasks++;
+        using var httpClient = new HttpClient()
+        {
+            Timeout = _timeout == default ? TimeSpan.FromSeconds(10) : _timeout,
+        };
+
+        if (_headers != null)
+        {
+            foreach (var header in _headers)
+            {
+                httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
+            }
+        }
+        try
+        {
+            using var response = await httpClient.GetAsync(
+                address,
+                HttpCompletionOption.ResponseHeadersRead
+            );
+            response.EnsureSuccessStatusCode();
+            var total = response.Content.Headers.ContentLength ?? 0L;
+            Total += total;
+            progressing++;
+            using var stream = await response.Content.ReadAsStreamAsync();
+            long read = 0;
+            var buffer = new byte[_bufferSize];
+            using var fileStream = new FileStream(
+                saveTo,
+                FileMode.Create,
+                FileAccess.Write,
+                FileShare.None,
+                _bufferSize,
+                true
+            );
+
+            while (true)
+            {
+                var bytesRead = await stream.ReadAsync(buffer);
+                if (bytesRead == 0)
+                {
+                    fileStream.Close();
+                    break;
+                }
+
+                await fileStream.WriteAsync(buffer.AsMemory(0, bytesRead));
+                read += bytesRead;
+                Downloaded += bytesRead;
+                if (progressing == tasks)
+                    onProgress?.Invoke(Total, Downloaded);
+            }
+        }
+        catch (Exception e)
+        {
+            exception = e;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Utils
+{
+	public enum ERootEvent
+	{
+		Tick = 0,
+	}
+}

@@ -1,0 +1,10 @@
+using Godot;
+
+namespace Utils
+{
+	public interface IEntrance
+	{
+		void EnterTree();
+		void ExitTree();
+	}
+}

@@ -1,0 +1,9 @@
+using Godot;
+
+namespace Utils
+{
+	public interface IInputHandler
+	{
+		void Input(InputEvent e);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Utils
+{
+	public interface INotification
+	{
+		void Notification(int what);
+	}
+}

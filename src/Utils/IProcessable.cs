@@ -1,0 +1,7 @@
+namespace Utils
+{
+	public interface IProcessable
+	{
+		void Process(double delta);
+	}
+}

@@ -1,0 +1,9 @@
+using Godot;
+
+namespace Utils
+{
+	public interface IUnhandledInput
+	{
+		void UnhandledInput(InputEvent e);
+	}
+}
