@@ -26,7 +26,7 @@ namespace Utils
             {
                 if (!map.TryGetValue(key, out var lst))
                     return;
-                foreach (var action in lst)
+                foreach (var action in lst.ToArray())
                 {
                     var ps = action?.Method.GetParameters();
                     if (ps == null)

@@ -14,7 +14,7 @@ namespace Utils
         IState current;
         readonly IState[] states;
 
-        public StateMachine(IState[] states)
+        public StateMachine(params IState[] states)
         {
             this.states = states;
             current = states[0];

@@ -22,7 +22,8 @@ namespace Modules.Tester
             {
                 if (arg.StartsWith("--run-tests"))
                 {
-                    RunTestCases();
+                    var separator = arg.IndexOf('=');
+                    RunTestCases(separator < 0 ? null : arg[(separator + 1)..]);
                 }
             }
             return true;
