@@ -18,7 +18,7 @@ namespace Client.Tests
                 var clock = Stopwatch.StartNew();
                 while (!done())
                 {
-                    if (clock.Elapsed > TimeSpan.FromMinutes(2))
+                    if (clock.Elapsed > TimeSpan.FromSeconds(30))
                         throw new TimeoutException();
                     Thread.Sleep(5);
                     if (frame != null)
