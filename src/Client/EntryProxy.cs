@@ -25,13 +25,14 @@ namespace Client
 			
 			string cdn = env.GetValueOrDefault("cdn");
 			string manifestSavePath = Utils.Helper.GetWritePath("Packages.json");
+			string manifestDownloadPath = Utils.Helper.GetWritePath("Packages.json.download");
 			string manifestAddress = cdn + "/Packages.json";
 
 			string[][] localManifest = await Utils.Helper.GetSavedJsonAsync<string[][]>(manifestSavePath);
 			var downlaoder = new Utils.Downlaoder();
 			try
 			{
-				downlaoder.DownloadToLocal(manifestAddress, manifestSavePath);
+				downlaoder.DownloadToLocal(manifestAddress, manifestDownloadPath);
 				downlaoder.onProgress += (total, curr) =>
 				{
 					var percent = (int)(100 * ((double)curr / total));
@@ -47,7 +48,7 @@ namespace Client
 				if (localManifest != null)
 				{
 					Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, $"Try Using Local Manifest.");
-					stateMachine.Enter<StateDownloadingPackages>(new Dictionary<string, string>(localManifest.Map(e => new KeyValuePair<string, string>(e[0], e[1]))));
+					stateMachine.Enter<StateLoadingPackages>();
 				}
 				else
 				{
@@ -57,7 +58,7 @@ namespace Client
 			}
 
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Packages Manifest Updated.");
-			string[][] remoteManifest = await Utils.Helper.GetSavedJsonAsync<string[][]>(manifestSavePath);
+			string[][] remoteManifest = await Utils.Helper.GetSavedJsonAsync<string[][]>(manifestDownloadPath);
 			if (localManifest == null)
 			{
 				await Utils.Extensions.Wait(10);
@@ -100,6 +101,7 @@ namespace Client
 			{
 				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)100);
 				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Local Packages are Latest.");
+				File.Move(Utils.Helper.GetWritePath("Packages.json.download"), Utils.Helper.GetWritePath("Packages.json"), true);
 				await Utils.Extensions.Wait(10);
 				stateMachine.Enter<StateLoadingPackages>();
 				return;
@@ -134,6 +136,7 @@ namespace Client
 			}
 
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "All Packages are Downloaded.");
+			File.Move(Utils.Helper.GetWritePath("Packages.json.download"), Utils.Helper.GetWritePath("Packages.json"), true);
 			await Utils.Extensions.Wait(10);
 			stateMachine.Enter<StateLoadingPackages>();
 		}

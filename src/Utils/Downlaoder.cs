@@ -24,14 +24,15 @@ public class Downlaoder(
     public Action<long, long>? onProgress;
     Exception? exception = null;
     int tasks = 0,
-        progressing = 0;
+        progressing = 0,
+        finished = 0;
 
     public long Total { get; private set; } = 0;
     public long Downloaded { get; private set; } = 0;
 
     public async Task Wait()
     {
-        while (!(Total != 0 && Downloaded >= Total) || progressing != tasks)
+        while (finished != tasks)
         {
             if (exception != null)
             {
@@ -84,6 +85,7 @@ public class Downlaoder(
                 if (bytesRead == 0)
                 {
                     fileStream.Close();
+                    finished++;
                     break;
                 }
 

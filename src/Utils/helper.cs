@@ -28,7 +28,7 @@ namespace Utils
         public static async Task<byte[]?> GetNetworkFileAsync(string address)
         {
             using var client = new HttpClient();
-            var result = client.GetAsync(address).Result;
+            var result = await client.GetAsync(address);
             if (result.StatusCode != HttpStatusCode.OK)
                 return null;
             return await result.Content.ReadAsByteArrayAsync();
@@ -101,7 +101,7 @@ namespace Utils
         public static void SaveJson(string address, string json)
         {
             using var fs = new FileStream(address, FileMode.Create);
-            fs.Write(System.Text.Encoding.ASCII.GetBytes(json));
+            fs.Write(System.Text.Encoding.UTF8.GetBytes(json));
             fs.Close();
         }
 

@@ -11,6 +11,8 @@ namespace Client.Tests
         public string Folder { get; } = Directory.CreateTempSubdirectory("cdn").FullName;
         public string Address { get; } = "http://127.0.0.1:" + FreePort();
         public ConcurrentQueue<string> Requests { get; } = new();
+        // Each answer waits for this task.
+        public Task Hold { get; set; } = Task.CompletedTask;
 
         public CdnServer()
         {
@@ -52,6 +54,7 @@ namespace Client.Tests
                 }
                 var path = context.Request.Url!.AbsolutePath.TrimStart('/');
                 Requests.Enqueue(path);
+                await Hold;
                 var file = Path.Combine(Folder, path);
                 if (File.Exists(file))
                 {

@@ -81,6 +81,30 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void UpdateKeepsTheSavedManifestUntilThePackagesAreDownloadedAndFallsBackToIt()
+        {
+            cdn.Put("Packages.json", """[["Base.pck", "1"], ["Mods/XBot.pck", "1"]]""");
+            cdn.Put("Packages/Base.pck", "base");
+            cdn.Put("Packages/Mods/XBot.pck", "xbot");
+            Assert.True(Update(cdn.Address).Loaded);
+
+            cdn.Put("Packages.json", """[["Base.pck", "1"], ["Mods/XBot.pck", "2"]]""");
+            File.Delete(Path.Combine(cdn.Folder, "Packages/Mods/XBot.pck"));
+            Assert.Equal(false, Update(cdn.Address).Completed);
+
+            cdn.Put("Packages/Mods/XBot.pck", "");
+            cdn.Requests.Clear();
+            Assert.True(Update(cdn.Address).Loaded);
+            Assert.Equal(["Packages.json", "Packages/Mods/XBot.pck"], cdn.Requests);
+            Assert.Equal("", File.ReadAllText(Path.Combine(UserDir, "Packages/Mods/XBot.pck")));
+
+            var offline = Update("http://127.0.0.1:" + CdnServer.FreePort());
+            Assert.Contains("Try Using Local Manifest.", offline.Tips);
+            Assert.Contains("Loading Mods/XBot.pck: True", offline.Tips);
+            Assert.True(offline.Loaded);
+        }
+
+        [Fact]
         public void UpdateFailsWhenTheCdnIsDownAndNoManifestIsSaved()
         {
             var outcome = Update("http://127.0.0.1:" + CdnServer.FreePort());
@@ -109,6 +133,18 @@ namespace Client.Tests
             Assert.Equal([["a", "1"]], data);
             Assert.Equal("""[["a", "1"]]""", File.ReadAllText(saveTo));
             Assert.Null(Helper.GetNetworkJson<string[][]>(cdn.Address + "/missing.json"));
+        }
+
+        [Fact]
+        public async Task GetNetworkJsonAsyncAwaitsTheAnswerWithoutBlocking()
+        {
+            cdn.Put("data.json", """[["a", "1"]]""");
+            var answer = new TaskCompletionSource();
+            cdn.Hold = Task.WhenAny(answer.Task, Task.Delay(5000));
+            var data = Helper.GetNetworkJsonAsync<string[][]>(cdn.Address + "/data.json");
+            Assert.False(data.IsCompleted);
+            answer.SetResult();
+            Assert.Equal([["a", "1"]], await data);
         }
 
         [Fact]
