@@ -29,17 +29,17 @@ namespace Client
 			string manifestAddress = cdn + "/Packages.json";
 
 			string[][] localManifest = await Utils.Helper.GetSavedJsonAsync<string[][]>(manifestSavePath);
-			var downlaoder = new Utils.Downlaoder();
+			var downloader = new Utils.Downloader();
 			try
 			{
-				downlaoder.DownloadToLocal(manifestAddress, manifestDownloadPath);
-				downlaoder.onProgress += (total, curr) =>
+				downloader.DownloadToLocal(manifestAddress, manifestDownloadPath);
+				downloader.onProgress += (total, curr) =>
 				{
 					var percent = (int)(100 * ((double)curr / total));
 					Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, $"Downloading Manifest ({percent}%)");
 					Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, 100, percent);
 				};
-				await downlaoder.Wait();
+				await downloader.Wait();
 			}
 			catch (Exception)
 			{
@@ -109,11 +109,11 @@ namespace Client
 
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Start Downloading Packages...");
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)0);
-			var downlaoder = new Utils.Downlaoder();
+			var downloader = new Utils.Downloader();
 			string cdn = env.GetValueOrDefault("cdn");
 			try
 			{
-				downlaoder.onProgress += (total, curr) =>
+				downloader.onProgress += (total, curr) =>
 				{
 					var percent = (int)(100 * ((double)curr / total));
 					Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, $"Downloading Packages ({percent}%)");
@@ -125,9 +125,9 @@ namespace Client
 						throw new InvalidDataException($"Invalid package name: {e}");
 					string saveTo = Utils.Helper.GetWritePath("Packages/" + e);
 					string address = cdn + "/Packages/" + e;
-					downlaoder.DownloadToLocal(address, saveTo);
+					downloader.DownloadToLocal(address, saveTo);
 				}
-				await downlaoder.Wait();
+				await downloader.Wait();
 			}
 			catch (Exception)
 			{

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Utils;
 
-public class Downlaoder(
+public class Downloader(
     TimeSpan timeout = default,
     int bufferSize = 8192,
     Dictionary<string, string>? headers = null
