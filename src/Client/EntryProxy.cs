@@ -254,10 +254,10 @@ namespace Client
 				return;
 			}
 
-			var stateMachine = new Utils.StateMachine(new StateUpdatingManifest(Env, OnUpdateComlete), new StateDownloadingPackages(Env, OnUpdateComlete), new StateLoadingPackages(LoadTestScene));
+			var stateMachine = new Utils.StateMachine(new StateUpdatingManifest(Env, OnUpdateComplete), new StateDownloadingPackages(Env, OnUpdateComplete), new StateLoadingPackages(LoadTestScene));
 		}
 
-		private void OnUpdateComlete(bool success)
+		private void OnUpdateComplete(bool success)
 		{
 			if (success)
 				return;

@@ -81,11 +81,11 @@ namespace Utils
         {
             foreach (var type in assembly.GetTypes())
             {
-                foreach (var methd in type.GetMethods())
+                foreach (var method in type.GetMethods())
                 {
-                    if (methd.GetCustomAttributes<T>().Any())
+                    if (method.GetCustomAttributes<T>().Any())
                     {
-                        yield return methd;
+                        yield return method;
                     }
                 }
             }
