@@ -21,7 +21,7 @@ namespace Client
 		{
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTitle, "Updating Package Manifest...");
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Checking...");
-			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)0);
+			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, 100, 0);
 			
 			string cdn = env.GetValueOrDefault("cdn");
 			string manifestSavePath = Utils.Helper.GetWritePath("Packages.json");
@@ -99,7 +99,7 @@ namespace Client
 
 			if (manifest.Count == 0)
 			{
-				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)100);
+				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, 100, 100);
 				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Local Packages are Latest.");
 				File.Move(Utils.Helper.GetWritePath("Packages.json.download"), Utils.Helper.GetWritePath("Packages.json"), true);
 				await Utils.Extensions.Wait(10);
@@ -108,7 +108,7 @@ namespace Client
 			}
 
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Start Downloading Packages...");
-			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)0);
+			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, 100, 0);
 			var downloader = new Utils.Downloader();
 			string cdn = env.GetValueOrDefault("cdn");
 			try
@@ -169,7 +169,7 @@ namespace Client
 			var manifest = new Dictionary<string, string>(localManifest.Map(e => new KeyValuePair<string, string>(e[0], e[1])));
 
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTitle, "Loading Packages.");
-			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)0);
+			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, 100, 0);
 
 			int i = 0;
 			foreach (var pck in manifest.Keys)
@@ -182,7 +182,7 @@ namespace Client
 				string path = Utils.Helper.GetWritePath("Packages/" + pck);
 				var res = ProjectSettings.LoadResourcePack(path);
 				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, $"Loading {pck}: {res}");
-				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, (int)100, (int)(100d * (i + 1) / manifest.Keys.Count));
+				Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingProgress, 100, (int)(100d * (i + 1) / manifest.Keys.Count));
 				i++;
 			}
 			Utils.Event.Invoke<Utils.EBridgeEvent>(Utils.EBridgeEvent.SetLoadingTip, "Packages Loaded.");

@@ -47,20 +47,18 @@ namespace Utils
 
             public static void Once(T key, Delegate action)
             {
-                var k = key;
-                Delegate a = action;
                 Subscribe(
-                    k,
-                    a
+                    key,
+                    action
                 );
                 Action? onceHandler = null;
                 onceHandler = () =>
                 {
-                    Unsubscribe(k, onceHandler!);
-                    Unsubscribe(k, a);
+                    Unsubscribe(key, onceHandler!);
+                    Unsubscribe(key, action);
                 };
                 Subscribe(
-                    k,
+                    key,
                     onceHandler
                 );
             }
