@@ -12,15 +12,6 @@ public class Downloader(
     Dictionary<string, string>? headers = null
 )
 {
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    TimeSpan _timeout = timeout;
-
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    int _bufferSize = bufferSize;
-
-    [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-    Dictionary<string, string>? _headers = headers;
-
     public Action<long, long>? onProgress;
     Exception? exception = null;
     int tasks = 0,
@@ -47,12 +38,12 @@ public class Downloader(
         tasks++;
         using var httpClient = new HttpClient()
         {
-            Timeout = _timeout == default ? TimeSpan.FromSeconds(10) : _timeout,
+            Timeout = timeout == default ? TimeSpan.FromSeconds(10) : timeout,
         };
 
-        if (_headers != null)
+        if (headers != null)
         {
-            foreach (var header in _headers)
+            foreach (var header in headers)
             {
                 httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
             }
@@ -69,13 +60,13 @@ public class Downloader(
             progressing++;
             using var stream = await response.Content.ReadAsStreamAsync();
             long read = 0;
-            var buffer = new byte[_bufferSize];
+            var buffer = new byte[bufferSize];
             using var fileStream = new FileStream(
                 saveTo,
                 FileMode.Create,
                 FileAccess.Write,
                 FileShare.None,
-                _bufferSize,
+                bufferSize,
                 true
             );
 
